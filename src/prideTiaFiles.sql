@@ -1,0 +1,1 @@
+CREATE TABLE updateFileTable (fileName TEXT, fileVersion TEXT);
