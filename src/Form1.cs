@@ -748,7 +748,7 @@ namespace prideTia
 
 		private static bool IsInsideFolder(string baseDir, string path) {
 			try {
-				string basePath	= Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+				string basePath	= Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				string fullPath	= Path.GetFullPath(path);
 				return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
 			} catch(Exception) {
