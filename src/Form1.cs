@@ -856,6 +856,7 @@ namespace prideTia
 		{
 			if(ib_close) {
 				this.Close();
+				return;
 			}
 
 			try {
