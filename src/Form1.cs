@@ -893,7 +893,7 @@ namespace prideTia
 
 		private void buttonReload_Click(object sender, System.EventArgs e)
 		{
-			System.Diagnostics.Process.Start(Application.StartupPath+@"\lanrerelKindergartenWebUpdate.exe");
+			System.Diagnostics.Process.Start(Path.Combine(Application.StartupPath, "lanrerelKindergartenWebUpdate.exe"));
 			this.Close();
 		}
 
