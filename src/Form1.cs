@@ -189,7 +189,7 @@ namespace prideTia
 			this.labelFile.BackColor = System.Drawing.Color.Transparent;
 			this.labelFile.Location = new System.Drawing.Point(58, 84);
 			this.labelFile.Name = "labelFile";
-			this.labelFile.Size = new System.Drawing.Size(236, 12);
+			this.labelFile.Size = new System.Drawing.Size(236, 14);
 			this.labelFile.TabIndex = 2;
 			this.labelFile.Text = "업데이트 서버에 접속중입니다.";
 			// 
