@@ -123,14 +123,17 @@ namespace prideTia.Tests
 		{
 			List<string> titles = new List<string>();
 			WaitFor(() => {
-				KeyValuePair<string, string> box = ActiveWindow();
-				if(box.Key != "" && box.Value != Title) {
-					titles.Add(box.Value);
+				string id = ActiveWindow().Key;
+				// A box is mapped before its title is set: read the title once it has come, or after a while.
+				Until(() => Name(id) != "", 5);
+				string title = Name(id);
+				if(id != "" && title != null && title != Title) {
+					titles.Add(title);
 					// A key pressed before the box has taken the focus is lost: press again until it closes.
 					do {
 						Thread.Sleep(500);
 						Run("xdotool", "key", "Return");
-					} while(!Until(() => Exited || ActiveWindow().Key != box.Key, 2));
+					} while(!Until(() => Exited || ActiveWindow().Key != id, 2));
 				}
 				return Exited;
 			}, "the updater to exit");
@@ -192,9 +195,16 @@ namespace prideTia.Tests
 		/// <summary>The active window's id and title, or empty strings where there is none, or it is gone.</summary>
 		static KeyValuePair<string, string> ActiveWindow()
 		{
-			string id = Run("xdotool", "getactivewindow");
-			string title = id == null ? null : Run("xdotool", "getwindowname", id.Trim());
-			return title == null ? new KeyValuePair<string, string>("", "") : new KeyValuePair<string, string>(id.Trim(), title.TrimEnd('\n'));
+			string id = (Run("xdotool", "getactivewindow") ?? "").Trim();
+			string title = Name(id);
+			return title == null ? new KeyValuePair<string, string>("", "") : new KeyValuePair<string, string>(id, title);
+		}
+
+		/// <summary>A window's title, or null where it is gone.</summary>
+		static string Name(string id)
+		{
+			string name = Run("xdotool", "getwindowname", id);
+			return name == null ? null : name.TrimEnd('\n');
 		}
 
 		/// <summary>Runs a command to its end: its output, or null where it failed.</summary>
