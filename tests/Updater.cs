@@ -125,8 +125,8 @@ namespace prideTia.Tests
 			WaitFor(() => {
 				string id = ActiveWindow().Key;
 				// A box is mapped before its title is set: read the title once it has come, or after a while.
-				Until(() => Name(id) != "", 5);
-				string title = Name(id);
+				string title = null;
+				Until(() => (title = Name(id)) != "", 5);
 				if(id != "" && title != null && title != Title) {
 					titles.Add(title);
 					// A key pressed before the box has taken the focus is lost: press again until it closes.
