@@ -383,7 +383,7 @@ namespace prideTia
 				responseStream.Close();
 			} catch(Exception ex) {
 				MessageBox.Show("유치원 장부 서버 접속에 문제가 있습니다.\r\n\r\n유치원 장부 홈페이지 관리중에 접속으로 인한 일시적인 현상일수 있으며\r\n\r\n사용자가 순간적으로 접속 요청을 많이 해서 일시적으로 그럴수 있는데\r\n\r\n이런 경우는 잠시 후에 다시 접속을 해주시기 바랍니다. \r\n\r\n또는 사용자 인터넷 환경에 문제가 있을 수 있습니다.\r\n\r\n잠시후에 다시 실행을 하셔도 같은 증상일 경우 고객센터에 알려주시기 바랍니다.", "알림", MessageBoxButtons.OK, MessageBoxIcon.Warning);								
-				this.Close();
+				ib_close = true;	//종료하고 아무것도 실행하지 않게..
 			}
 			textBox1.Text = result;
 		}
@@ -435,6 +435,7 @@ namespace prideTia
 			catch(Exception ex) {
 				MessageBox.Show("유치원 장부 접속에 문제가 있습니다.\r\n\r\n유치원 장부 홈페이지 관리중에 접속으로 인한 일시적인 현상일수 있으며\r\n\r\n사용자가 순간적으로 접속 요청을 많이 해서 일시적으로 그럴수 있는데\r\n\r\n이런 경우는 잠시 후에 다시 접속을 해주시기 바랍니다. \r\n\r\n또는 사용자 인터넷 환경에 문제가 있을 수 있습니다.\r\n\r\n잠시후에 다시 실행을 하셔도 같은 증상일 경우 고객센터에 알려주시기 바랍니다.", "알림", MessageBoxButtons.OK, MessageBoxIcon.Warning);								
 				this.Close();
+				return;
 			}
 			result				= sb.ToString().Trim();
 			while(idx < result.Length - 2) {

@@ -51,6 +51,11 @@ namespace prideTia.Tests
 			get { return app.WaitForExit(0); }
 		}
 
+		public int ExitCode
+		{
+			get { return app.ExitCode; }
+		}
+
 		public void Serve(string name, string text)
 		{
 			string file = Path.Combine(Root, "www" + Web + name);

@@ -43,14 +43,26 @@ namespace prideTia.Tests
 			updater.WaitForRequest(Version);
 		}
 
+		static void WarnsThenExitsWithNothingDownloaded(Updater updater)
+		{
+			Assert.Equal(new[] { Box }, updater.DismissBoxesUntilExit());
+			Assert.Equal(0, updater.ExitCode);
+			Assert.False(Directory.Exists(Path.Combine(updater.Install, "updateFile")));
+		}
+
 		[Fact]
 		public void ServerOutOfReach_WarnsThenExitsWithNothingDownloaded()
 		{
 			using(Updater updater = new Updater()) {
 				updater.StartBehind(Updater.ClosedAddress());
-				Assert.Equal(new[] { Box }, updater.DismissBoxesUntilExit());
-				string downloads = Path.Combine(updater.Install, "updateFile");
-				Assert.False(Directory.Exists(downloads) && Directory.EnumerateFileSystemEntries(downloads).Any());
+				WarnsThenExitsWithNothingDownloaded(updater);
+			}
+			// The notice comes, the file list does not.
+			using(Updater updater = new Updater()) {
+				updater.Serve("UpdateNotice.htm", "notice");
+				updater.Start();
+				WarnsThenExitsWithNothingDownloaded(updater);
+				Assert.Equal(new[] { Notice, List }, updater.Requests);
 			}
 		}
 
