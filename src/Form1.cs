@@ -793,7 +793,7 @@ namespace prideTia
 			String fileExeName		= "";
 			for(int i=0 ; i < ii_updateCount; i++) {
 				if((ial_fileName[i].ToString()).IndexOf("Update.OK") > 0) {	//업데이트라면 넘어간다.
-					break;
+					continue;
 				}
 				idx = ial_fileName[i].ToString().IndexOf("\\");
 				fileExeName		= ial_fileExeName[i].ToString();

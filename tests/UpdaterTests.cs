@@ -14,8 +14,8 @@ namespace prideTia.Tests
 		const string Download = "GET " + Updater.Web + "updateFile/";
 
 		/// <summary>
-		/// A server folder listing a file for the install folder, one for a subfolder, one whose path leaves
-		/// the install folder, and the OK entry last.
+		/// A server folder listing a file for the install folder, the OK entry, one for a subfolder, and one whose
+		/// path leaves the install folder.
 		/// </summary>
 		static Updater Served(int helpVersion)
 		{
@@ -32,8 +32,8 @@ namespace prideTia.Tests
 
 		static void ServeUpdate(Updater updater, int helpVersion)
 		{
-			updater.Serve("UpdateFileList.htm", "Help.txt:Help.txt=" + helpVersion + ";\r\nReport\\month.rpt:month.rpt=1;\r\n"
-				+ "..\\outside.txt:outside.txt=1;\r\nlanrerelUpdate.OK:lanrerelUpdate.OK=1;\r\n");
+			updater.Serve("UpdateFileList.htm", "Help.txt:Help.txt=" + helpVersion + ";\r\nlanrerelUpdate.OK:lanrerelUpdate.OK=1;\r\n"
+				+ "Report\\month.rpt:month.rpt=1;\r\n..\\outside.txt:outside.txt=1;\r\n");
 			updater.Serve("updateFile/Help.txt", "help " + helpVersion);
 		}
 
@@ -71,8 +71,8 @@ namespace prideTia.Tests
 		{
 			using(Updater updater = Served(2)) {
 				Update(updater);
-				Assert.Equal(new[] { Notice, List, Download + "Help.txt", Download + "month.rpt", Download + "outside.txt",
-					Download + "lanrerelUpdate.OK", Version }, updater.Requests);
+				Assert.Equal(new[] { Notice, List, Download + "Help.txt", Download + "lanrerelUpdate.OK", Download + "month.rpt",
+					Download + "outside.txt", Version }, updater.Requests);
 				Assert.Equal("help 2", File.ReadAllText(Path.Combine(updater.Install, "Help.txt")));
 				Assert.Equal("report 1", File.ReadAllText(Path.Combine(updater.Install, "Report", "month.rpt")));
 				Assert.False(File.Exists(Path.Combine(updater.Root, "outside.txt")));
@@ -91,8 +91,8 @@ namespace prideTia.Tests
 				updater.Stop();
 				ServeUpdate(updater, 3);
 				Update(updater);
-				Assert.Equal(new[] { Notice, List, Download + "Help.txt", Download + "outside.txt",
-					Download + "lanrerelUpdate.OK", Version }, updater.Requests);
+				Assert.Equal(new[] { Notice, List, Download + "Help.txt", Download + "lanrerelUpdate.OK",
+					Download + "outside.txt", Version }, updater.Requests);
 				Assert.Equal("help 3", File.ReadAllText(Path.Combine(updater.Install, "Help.txt")));
 				Assert.Equal("3", updater.Versions()["Help.txt"]);
 			}
