@@ -357,7 +357,6 @@ namespace prideTia
 			ial_fileVersion = new System.Collections.ArrayList();
 
 			byte[] buff;
-			int len;
 
 			try {
 				WebRequest request	=	WebRequest.Create(address);				
@@ -377,9 +376,7 @@ namespace prideTia
 				WebResponse response	=	request.GetResponse();
 				Stream	responseStream	=	response.GetResponseStream();
 
-				buff				= new byte[5000];
-				len					=  responseStream.Read(buff, 0, buff.Length);
-				result				=  Encoding.Default.GetString(buff, 0, len);
+				result				=  new StreamReader(responseStream, Encoding.Default).ReadToEnd();
 				responseStream.Close();
 			} catch(Exception ex) {
 				MessageBox.Show("유치원 장부 서버 접속에 문제가 있습니다.\r\n\r\n유치원 장부 홈페이지 관리중에 접속으로 인한 일시적인 현상일수 있으며\r\n\r\n사용자가 순간적으로 접속 요청을 많이 해서 일시적으로 그럴수 있는데\r\n\r\n이런 경우는 잠시 후에 다시 접속을 해주시기 바랍니다. \r\n\r\n또는 사용자 인터넷 환경에 문제가 있을 수 있습니다.\r\n\r\n잠시후에 다시 실행을 하셔도 같은 증상일 경우 고객센터에 알려주시기 바랍니다.", "알림", MessageBoxButtons.OK, MessageBoxIcon.Warning);								
@@ -431,6 +428,7 @@ namespace prideTia
 				while(stmrdr.Peek() > -1) {
 					sb.Append(stmrdr.ReadLine());
 				}
+				response.Close();
 			}
 			catch(Exception ex) {
 				MessageBox.Show("유치원 장부 접속에 문제가 있습니다.\r\n\r\n유치원 장부 홈페이지 관리중에 접속으로 인한 일시적인 현상일수 있으며\r\n\r\n사용자가 순간적으로 접속 요청을 많이 해서 일시적으로 그럴수 있는데\r\n\r\n이런 경우는 잠시 후에 다시 접속을 해주시기 바랍니다. \r\n\r\n또는 사용자 인터넷 환경에 문제가 있을 수 있습니다.\r\n\r\n잠시후에 다시 실행을 하셔도 같은 증상일 경우 고객센터에 알려주시기 바랍니다.", "알림", MessageBoxButtons.OK, MessageBoxIcon.Warning);								
@@ -524,6 +522,7 @@ namespace prideTia
 
 
 					
+				cancelEvent = new ManualResetEvent(false);
 				for(int i=0; i < ii_updateCount; i++) {
 					filenameStr		= ial_fileName[i].ToString();
 					fileExeName		= ial_fileExeName[i].ToString();
@@ -539,7 +538,6 @@ namespace prideTia
 					}
 					versionStr		= ial_fileVersion[i].ToString();
 
-					cancelEvent = new ManualResetEvent(false);
 					urlStr[i] = startPath + fileExeName;
 				}
 
@@ -725,6 +723,7 @@ namespace prideTia
 
 						count			=	stmrdr.Read(read, 0, 256);
 				}	
+				response.Close();
 			} catch(Exception ex) {
 				MessageBox.Show("유치원 장부 접속에 문제가 있습니다.\r\n\r\n유치원 장부 홈페이지 관리중에 접속으로 인한 일시적인 현상일수 있으며\r\n\r\n사용자가 순간적으로 접속 요청을 많이 해서 일시적으로 그럴수 있는데\r\n\r\n이런 경우는 잠시 후에 다시 접속을 해주시기 바랍니다. \r\n\r\n또는 사용자 인터넷 환경에 문제가 있을 수 있습니다.\r\n\r\n잠시후에 다시 실행을 하셔도 같은 증상일 경우 고객센터에 알려주시기 바랍니다.\r\n\r\n", "알림", MessageBoxButtons.OK, MessageBoxIcon.Warning);								
 				this.Close();
