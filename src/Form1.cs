@@ -76,11 +76,7 @@ namespace prideTia
 			InitializeComponent();
 			String ls_startPath = Application.StartupPath;
 
-			ls_startPath = Application.StartupPath + "\\";
-			
 			//---------------------------------------------------------
-				ls_startPath = Application.StartupPath;
-
 				String	ls_curPath	=	Application.StartupPath;
 				String	ls_DestPath	=	ls_curPath+"\\BackUp";
 
@@ -103,8 +99,6 @@ namespace prideTia
 			//---------------------------------------------------------
 			//	DB접속..............
 			//---------------------------------------------------------
-				ls_startPath = Application.StartupPath;
-
 					oleDbConnection1.ConnectionString = 
 						"Provider=\"Microsoft.Jet.OLEDB.4.0\";" + 
 						"Data Source=\"" + ls_startPath + "\\prideTiaFiles.mdb\";" + 
