@@ -432,17 +432,17 @@ namespace prideTia
 			result				= sb.ToString().Trim();
 			while(idx < result.Length - 2) {
 				idx		= result.IndexOf(":", idx);	if(idx < 0)	{	idx = result.Length; break;	}
-				fileName		= result.Substring(pos, idx-1-pos-1+2);	
+				fileName		= result.Substring(pos, idx-pos);	
 				idx++;
 				pos		= idx;
 
 				idx		= result.IndexOf("=", idx);
-				fileExeName		= result.Substring(pos, idx-1-pos+1);
+				fileExeName		= result.Substring(pos, idx-pos);
 				idx++;
 				pos		= idx;
 
 				idx		= result.IndexOf(";", idx);
-				fileVersion		= result.Substring(pos, idx-1-pos+1);
+				fileVersion		= result.Substring(pos, idx-pos);
 				idx++;
 				pos		= idx;
 
