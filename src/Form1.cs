@@ -496,7 +496,6 @@ namespace prideTia
 			//-------------------------------------------
 				int		idx					= 0;
 				String	filenameStr			= "";
-				String	versionStr			= "";
 				String	fileExeName			= "";
 				String	startPath			= "http://update-server.example/lanrerelKindergartenWeb/updateFile/";
 
@@ -530,7 +529,6 @@ namespace prideTia
 							Directory.CreateDirectory(downPath);
 						}
 					}
-					versionStr		= ial_fileVersion[i].ToString();
 
 					urlStr[i] = startPath + fileExeName;
 				}
@@ -696,7 +694,6 @@ namespace prideTia
 				request.Method						=	"POST";
 				request.ContentType					=	"application/x-www-form-urlencoded";
 
-				StringBuilder sbData = new StringBuilder();
 				request.ContentLength	=	0;
 
 				response				=	request.GetResponse();
@@ -713,8 +710,6 @@ namespace prideTia
 
 				while(count > 0)
 				{
-						String str		=  new String(read, 0, count);
-
 						count			=	stmrdr.Read(read, 0, 256);
 				}	
 				response.Close();
@@ -772,7 +767,6 @@ namespace prideTia
 			String curPath			= Application.StartupPath;
 			String destPath			= "";
 			int idx					= 0;
-			int plutocount			= ial_fileName.Count;
 			String ls_query			= "";
 			String ls_extFileName	= "";
 			String	ls_sourcePath	= curPath + "\\updateFile";
