@@ -706,11 +706,11 @@ namespace prideTia
 
 				char[] read				=	new char[256];
 
-				int count				=	stmrdr.Read(read, 0, 256);
+				int count				=	stmrdr.Read(read, 0, read.Length);
 
 				while(count > 0)
 				{
-						count			=	stmrdr.Read(read, 0, 256);
+						count			=	stmrdr.Read(read, 0, read.Length);
 				}	
 				response.Close();
 			} catch(Exception ex) {
