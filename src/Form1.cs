@@ -502,15 +502,15 @@ namespace prideTia
 				int		downUrlSize			= ii_updateCount;
 				String[]	urlStr			= new String[downUrlSize];
 
-				String	testOn				= Application.StartupPath;
+				String	curPath				= Application.StartupPath;
 				String	downPath			= "";
-				String	testOnLoc			= testOn + "\\updateFile";
+				String	updateFilePath		= curPath + "\\updateFile";
 
-				if(!Directory.Exists(testOnLoc)) {
-				 		Directory.CreateDirectory(testOnLoc);
+				if(!Directory.Exists(updateFilePath)) {
+				 		Directory.CreateDirectory(updateFilePath);
 				} else {
-					Directory.Delete(testOnLoc, true);
-					Directory.CreateDirectory(testOnLoc);
+					Directory.Delete(updateFilePath, true);
+					Directory.CreateDirectory(updateFilePath);
 				}
 
 
@@ -521,11 +521,11 @@ namespace prideTia
 					fileExeName		= ial_fileExeName[i].ToString();
 					idx				= filenameStr.IndexOf("\\");
 					if(idx	< 0) {
-						downPath		=	testOn;
+						downPath		=	curPath;
 					} else {
-						downPath		=	testOn+"\\"+filenameStr.Substring(0,idx);
+						downPath		=	curPath+"\\"+filenameStr.Substring(0,idx);
 
-						if(IsInsideFolder(testOn, downPath) && !Directory.Exists(downPath)) {
+						if(IsInsideFolder(curPath, downPath) && !Directory.Exists(downPath)) {
 							Directory.CreateDirectory(downPath);
 						}
 					}
@@ -533,7 +533,7 @@ namespace prideTia
 					urlStr[i] = startPath + fileExeName;
 				}
 
-				DownloadInstructions di = new DownloadInstructions(urlStr, testOnLoc);
+				DownloadInstructions di = new DownloadInstructions(urlStr, updateFilePath);
 
 				// Start download in other thread. Must use threads to avoid
 				// blocking the form while busy.
